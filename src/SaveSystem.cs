@@ -16,6 +16,69 @@ public class YarnVarData
 }
 
 [Serializable]
+public class SlotMeta
+{
+    public int slot;
+    public string dateTime;
+    public string nodeName;
+    public string currentLocation;
+    public bool isAdventureMode;
+
+    public string activeHero;
+    public bool hasHeroPos;
+    public float heroX;
+    public float heroY;
+    public float heroZ;
+    public float heroScaleX = 1f;
+    public bool heroFlipX;
+    public bool isMovementLocked;
+
+    public string activeCompanion;
+    public bool isCompanionActive;
+    public bool hasCompanionPos;
+    public float compX;
+    public float compY;
+    public float compZ;
+    public float compScaleX = 1f;
+    public bool compFlipX;
+
+    public bool hasCameraPos;
+    public float camX;
+    public float camY;
+    public float camZ = -10f;
+
+    public bool sceneBgActive;
+    public bool sceneBgEnabled;
+    public float sceneBgAlpha = 1f;
+    public string sceneBgSpriteName;
+
+    public bool charDisplayActive;
+    public bool charDisplayEnabled;
+    public float charDisplayAlpha = 1f;
+    public string charSpriteName;
+
+    public string activeBgmClip;
+    public bool isBgmPlaying;
+
+    public int dialogueLineIndex;
+    public string lastLineText;
+    public int completedCheckpointsInNode;
+    public bool wasWaitingForCheckpoint;
+    public string waitingForCheckpointName;
+    public int completedEyesInNode;
+    public bool wasWaitingForEye;
+    public string waitingForEyePointId;
+    public bool wasLinePresenterVisible;
+
+    public List<string> unlockedTransitions = new List<string>();
+    public List<string> reachedCheckpoints = new List<string>();
+    public List<string> activeTriggers = new List<string>();
+
+    public List<SceneObjectState> sceneObjectStates = new List<SceneObjectState>();
+    public List<YarnVarData> yarnVariables = new List<YarnVarData>();
+}
+
+[Serializable]
 public class ComponentFieldState
 {
     public string componentType;
