@@ -17,8 +17,11 @@ public sealed class Play : IDisposable
     private readonly StringWriter log = new StringWriter();
     private readonly TextWriter console = Console.Out;
 
-    public Play()
+    private readonly string story;
+
+    public Play(string story = "story.yarn")
     {
+        this.story = Path.Combine(AppContext.BaseDirectory, story);
         Console.SetOut(log);
         Start();
     }
@@ -34,7 +37,7 @@ public sealed class Play : IDisposable
     /// </summary>
     public void Start()
     {
-        GameScene.Boot(Path.Combine(AppContext.BaseDirectory, "story.yarn"), DataPath);
+        GameScene.Boot(story, DataPath);
     }
 
     public bool Run(params string[] commands)
