@@ -55,6 +55,15 @@ public sealed class Play : IDisposable
         Run("frames 2");
     }
 
+    /// <summary>
+    /// Clicks the screen where the camera shows this world point.
+    /// </summary>
+    public void ClickAt(Vector3 world)
+    {
+        Vector3 screen = Camera.main.WorldToScreenPoint(world);
+        Run(FormattableString.Invariant($"click {screen.x} {screen.y}"));
+    }
+
     public static GameObject Find(string name)
     {
         return Resources.FindObjectsOfTypeAll<GameObject>().First(g => g.name == name);

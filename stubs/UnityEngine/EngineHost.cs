@@ -423,7 +423,12 @@ namespace UnityEngine
             {
                 if (co.stack.Count == 0)
                 {
+                    // As in Unity, a coroutine that waits for this one goes on at once.
                     co.done = true;
+                    foreach (Coroutine waiter in coroutines.Where(c => c.waitingOn == co && !c.done).ToList())
+                    {
+                        Step(waiter);
+                    }
                     return;
                 }
                 IEnumerator top = co.stack.Peek();
