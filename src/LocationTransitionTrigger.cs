@@ -184,9 +184,8 @@ public class LocationTransitionTrigger : MonoBehaviour
             LocationManager lm = FindAnyObjectByType<LocationManager>();
             if (lm != null)
             {
-                // Sent by name with DontRequireReceiver, so if no method called "GoToLocation"
-                // exists, nothing happens and no error is shown.
-                lm.SendMessage("GoToLocation", targetLocationName, SendMessageOptions.DontRequireReceiver);
+                // Sent by name to LocationManager.GoTo, with DontRequireReceiver.
+                lm.SendMessage("GoTo", targetLocationName, SendMessageOptions.DontRequireReceiver);
             }
         }
     }

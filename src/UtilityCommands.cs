@@ -5,13 +5,13 @@ public class UtilityCommands : MonoBehaviour
 {
     // --- КОМАНДА ОЖИДАНИЯ ---
     [YarnCommand("wait_for_input")]
-    public static void WaitForInput() 
+    public static Coroutine WaitForInput() 
     {
         // The coroutine runs on the DialogueRunner, so it stops if that object is destroyed; with
         // no runner the command returns at once.
         DialogueRunner runner = Object.FindFirstObjectByType<DialogueRunner>();
-        if (runner == null) return;
-        runner.StartCoroutine(WaitForInputRoutine());
+        if (runner == null) return null;
+        return runner.StartCoroutine(WaitForInputRoutine());
     }
     
     private static System.Collections.IEnumerator WaitForInputRoutine()

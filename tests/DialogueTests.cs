@@ -88,6 +88,22 @@ public class DialogueTests
     }
 
     [Fact]
+    public void WaitForInputHoldsTheDialogueUntilAKey()
+    {
+        using (Play play = new Play())
+        {
+            play.Node("sounds");
+            play.Run("key Space", "frames 2", "key Space", "frames 30");
+            Image fade = Play.Find<Image>("FadePanel");
+            Assert.Equal(0f, fade.color.a);
+            Assert.True(play.Runner.IsDialogueRunning);
+
+            play.Run("key Return", "frames 10");
+            Assert.True(fade.color.a > 0f);
+        }
+    }
+
+    [Fact]
     public void WorldCommandsSwitchModeHeroCompanionAndMovement()
     {
         using (Play play = new Play())

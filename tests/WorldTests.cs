@@ -68,7 +68,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void HoldingWInTheOpenGateFillsTheBarAndStartsItsNode()
+    public void HoldingWInTheOpenGateFillsTheBarStartsItsNodeAndMovesTheHero()
     {
         using (Play play = new Play())
         {
@@ -83,6 +83,10 @@ public class WorldTests
             Assert.True(play.Runner.IsDialogueRunning);
             Assert.Equal("arrive_5", play.Runner.CurrentNodeName);
             Assert.False(CheckpointManager.Instance.IsTransitionUnlocked("to_5"));
+            Assert.Equal("5", LocationManager.Instance.CurrentLocation);
+            Assert.True(Play.Find("Loc_5").activeSelf);
+            Assert.False(Play.Find("Loc_home").activeSelf);
+            Assert.Equal(Play.Find("Spawn_5").transform.position.x, Play.Find("Dmitriy").transform.position.x);
         }
     }
 

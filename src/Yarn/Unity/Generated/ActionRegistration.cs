@@ -57,7 +57,7 @@ namespace Yarn.Unity.Generated
             target.AddCommandHandler<bool>("talk_char",
                 new Action<bool>(global::SceneCharacterManager.TalkChar));
             target.AddCommandHandler("wait_for_input",
-                new Action(global::UtilityCommands.WaitForInput));
+                new Func<Coroutine>(global::UtilityCommands.WaitForInput));
             target.AddCommandHandler<string>("hide_object",
                 new Action<string>(global::UtilityCommands.HideObject));
             target.AddCommandHandler<string>("sfx",
