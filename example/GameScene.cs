@@ -230,7 +230,6 @@ public static class GameScene
         language.backButtons = new[] { backMM, saveBack, loadBack, settingsBack };
         pause.pauseMenuUI = pausePanel;
         pause.mainMenuUI = mainMenuCanvas;
-        pause.dialogueRunner = runner;
 
         GameObject quickBar = Make("QuickBar");
         language.btnQSave = MakeButton("QSave", quickBar.transform, save.QuickSave);

@@ -1,5 +1,5 @@
+using TMPro;
 using UnityEngine;
-using Yarn.Unity;
 
 /// <summary>
 /// Escape pauses and resumes the game while the main menu is closed. A pause shows the pause menu,
@@ -22,18 +22,11 @@ public class PauseManager : MonoBehaviour
     [Tooltip("Пока главное меню открыто, Escape не ставит паузу")]
     public GameObject mainMenuUI;
 
-    public DialogueRunner dialogueRunner;
-
     private void Awake()
     {
         Instance = this;
         // A new scene starts unpaused, even when the previous one was left paused.
         isPaused = false;
-
-        if (dialogueRunner == null)
-        {
-            dialogueRunner = FindFirstObjectByType<DialogueRunner>(FindObjectsInactive.Include);
-        }
     }
 
     private void Update()
@@ -81,11 +74,21 @@ public class PauseManager : MonoBehaviour
         // Коробка диалога возвращается, только если реплика на экране и ее не держит КПП или глаз
         bool isWaitingForCheckpoint = CheckpointManager.Instance != null && CheckpointManager.Instance.IsWaitingForCheckpoint;
         bool isWaitingForEye = InteractiveEye.Instance != null && InteractiveEye.Instance.IsWaitingForClick;
-        bool isRunning = dialogueRunner != null && dialogueRunner.IsDialogueRunning;
 
-        if (isRunning && !isWaitingForCheckpoint && !isWaitingForEye)
+        if (IsLineOnScreen() && !isWaitingForCheckpoint && !isWaitingForEye)
         {
             SaveSystem.SetDialogueBoxVisible(true);
         }
+    }
+
+    private static bool IsLineOnScreen()
+    {
+        if (SaveSystem.Instance == null || SaveSystem.Instance.linePresenter == null) return false;
+
+        foreach (TextMeshProUGUI text in SaveSystem.Instance.linePresenter.GetComponentsInChildren<TextMeshProUGUI>(true))
+        {
+            if (text != null && !string.IsNullOrWhiteSpace(text.text)) return true;
+        }
+        return false;
     }
 }

@@ -39,6 +39,19 @@ public class PauseTests
     }
 
     [Fact]
+    public void ResumingDuringACheckpointWaitKeepsTheBoxHidden()
+    {
+        using (Play play = new Play())
+        {
+            play.Node("adventure");
+            play.Run("key Space", "frames 2", "key Escape", "key Escape");
+            Assert.False(PauseManager.isPaused);
+            Assert.Equal(0f, Play.Find<CanvasGroup>("Line Presenter").alpha);
+            Assert.False(Play.Find("Line Advancer").activeSelf);
+        }
+    }
+
+    [Fact]
     public void ResumeButtonResumesAndEscapeDoesNothingBehindTheMainMenu()
     {
         using (Play play = new Play())

@@ -45,9 +45,10 @@ public class SaveTests
             Assert.Equal(2, meta.dialogueLineIndex);
             Assert.Equal("Дмитрий: Двор замело до самого крыльца.", meta.lastLineText);
             Assert.Equal("winter_theme", meta.activeBgmClip);
-            Sprite shot = SaveSystem.Instance.GetScreenshot(2);
-            Assert.Equal(1920, shot.texture.width);
-            Assert.Equal(1080, shot.texture.height);
+            Assert.NotNull(SaveSystem.Instance.GetScreenshot(2));
+            byte[] png = File.ReadAllBytes(Path.Combine(play.DataPath, "slot_2.png"));
+            Assert.Equal(1920, (png[18] << 8) | png[19]);
+            Assert.Equal(1080, (png[22] << 8) | png[23]);
 
             play.Run("key Escape", "key F5", "frames 3");
             Assert.True(SaveSystem.Instance.HasSave(0));

@@ -68,8 +68,6 @@ namespace UnityEngine
                 EngineHost.OnEnabledChanged(this);
             }
         }
-
-        public bool isActiveAndEnabled => enabledFlag && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -137,7 +135,7 @@ namespace UnityEngine
             }
         }
 
-        public Vector3 lossyScale => parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
+        internal Vector3 lossyScale => parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
 
         public Transform parent
         {
@@ -146,8 +144,6 @@ namespace UnityEngine
         }
 
         public Transform root => parentTransform == null ? this : parentTransform.root;
-
-        public int childCount => children.Count;
 
         public void SetParent(Transform newParent)
         {
@@ -162,11 +158,6 @@ namespace UnityEngine
                 newParent.children.Add(this);
             }
             position = world;
-        }
-
-        public Transform GetChild(int index)
-        {
-            return children[index];
         }
 
         public Transform Find(string childName)

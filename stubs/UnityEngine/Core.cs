@@ -118,7 +118,7 @@ namespace UnityEngine
             Console.WriteLine("Error: " + message);
         }
 
-        public static void LogException(Exception exception)
+        internal static void LogException(Exception exception)
         {
             Console.WriteLine("Exception: " + exception);
         }

@@ -14,7 +14,7 @@ namespace UnityEngine
 {
     public static class EngineHost
     {
-        public const float FrameTime = 1f / 60f;
+        internal const float FrameTime = 1f / 60f;
 
         private static readonly HashSet<Assembly> initialized = new HashSet<Assembly>();
         private static readonly Dictionary<string, Action> sceneBuilders = new Dictionary<string, Action>();
@@ -30,7 +30,7 @@ namespace UnityEngine
         private static double fixedTime;
         private static string pendingScene;
 
-        public static string ActiveSceneName { get; private set; } = "";
+        internal static string ActiveSceneName { get; private set; } = "";
 
         public static bool QuitRequested { get; internal set; }
 

@@ -24,11 +24,6 @@ namespace UnityEngine
         {
             return new Vector3(v.x, v.y, 0f);
         }
-
-        public override string ToString()
-        {
-            return FormattableString.Invariant($"({x:0.##}, {y:0.##})");
-        }
     }
 
     public struct Vector3
@@ -42,10 +37,6 @@ namespace UnityEngine
             this.x = x;
             this.y = y;
             this.z = z;
-        }
-
-        public Vector3(float x, float y) : this(x, y, 0f)
-        {
         }
 
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
@@ -67,7 +58,7 @@ namespace UnityEngine
             return new Vector3(a.x * d, a.y * d, a.z * d);
         }
 
-        public static Vector3 Scale(Vector3 a, Vector3 b)
+        internal static Vector3 Scale(Vector3 a, Vector3 b)
         {
             return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         }
@@ -84,15 +75,16 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>
+    /// Nothing is drawn and colliders are not turned, so a rotation keeps no angles.
+    /// </summary>
     public struct Quaternion
     {
-        public Vector3 eulerAngles;
-
         public static Quaternion identity => new Quaternion();
 
         public static Quaternion Euler(float x, float y, float z)
         {
-            return new Quaternion { eulerAngles = new Vector3(x, y, z) };
+            return new Quaternion();
         }
     }
 
@@ -116,18 +108,10 @@ namespace UnityEngine
 
     public struct Rect
     {
+        // Sprites here keep no pixels of their own, so the rectangle is not kept either.
         public Rect(float x, float y, float width, float height)
         {
-            this.x = x;
-            this.y = y;
-            this.width = width;
-            this.height = height;
         }
-
-        public float x { get; }
-        public float y { get; }
-        public float width { get; }
-        public float height { get; }
     }
 
     public struct Bounds

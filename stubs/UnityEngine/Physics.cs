@@ -10,8 +10,6 @@ namespace UnityEngine
     {
         public bool isTrigger { get; set; }
 
-        public Vector2 offset { get; set; }
-
         public abstract Bounds bounds { get; }
 
         public bool OverlapPoint(Vector2 point)
@@ -29,8 +27,7 @@ namespace UnityEngine
             get
             {
                 Vector3 scale = transform.lossyScale;
-                Vector3 center = transform.position + Vector3.Scale(scale, offset);
-                return new Bounds(center, new Vector3(Mathf.Abs(size.x * scale.x), Mathf.Abs(size.y * scale.y), 0f));
+                return new Bounds(transform.position, new Vector3(Mathf.Abs(size.x * scale.x), Mathf.Abs(size.y * scale.y), 0f));
             }
         }
     }
