@@ -11,12 +11,9 @@ namespace UnityEngine
 
         public Transform transform => gameObject.transform;
 
-        public string tag => gameObject.tag;
-
         public override string name
         {
             get { return gameObject != null ? gameObject.name : base.name; }
-            set { gameObject.name = value; }
         }
 
         public T GetComponent<T>()

@@ -154,7 +154,7 @@ namespace UnityEngine.SceneManagement
             this.name = name;
         }
 
-        public string name { get; }
+        internal string name { get; }
 
         public bool isLoaded => name != null;
 

@@ -15,7 +15,7 @@ namespace Yarn.Unity
 {
     public class DialogueRunner : MonoBehaviour, IActionRegistration
     {
-        [Tooltip("Путь к файлу истории .yarn")]
+        [Tooltip("The .yarn story to run")]
         public string yarnScriptPath = "";
 
         public LineProviderBehaviour lineProvider;
