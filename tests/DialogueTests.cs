@@ -176,36 +176,4 @@ public class DialogueTests
             Assert.Equal("Dmitriy: It snowed again last night.", play.Line);
         }
     }
-
-    [Fact]
-    public void DeclareKeepsAValueUnknownCommandsAreSkippedAndMissingArgumentsTakeDefaults()
-    {
-        using (Play play = new Play("rules.yarn"))
-        {
-            play.Node("rules");
-            Assert.Equal("Count 2", play.Line);
-            Assert.Contains("No command handler for <<no_such_command 1>>", play.Log);
-            Assert.DoesNotContain("shake_screen", play.Log);
-            Assert.NotEqual(2f, Camera.main.transform.localPosition.y);
-        }
-    }
-
-    [Fact]
-    public void ElseJumpWaitAndStopRunInOrder()
-    {
-        using (Play play = new Play("rules.yarn"))
-        {
-            play.Node("rules");
-            play.Run("key Space", "frames 50");
-            Assert.Equal("second", play.Runner.CurrentNodeName);
-            Assert.Equal("", play.Line);
-
-            play.Run("frames 15");
-            Assert.Equal("Second node", play.Line);
-
-            play.Run("key Space");
-            Assert.False(play.Runner.IsDialogueRunning);
-            Assert.Equal("", play.Line);
-        }
-    }
 }

@@ -17,11 +17,8 @@ public sealed class Play : IDisposable
     private readonly StringWriter log = new StringWriter();
     private readonly TextWriter console = Console.Out;
 
-    private readonly string story;
-
-    public Play(string story = "story.yarn")
+    public Play()
     {
-        this.story = Path.Combine(AppContext.BaseDirectory, story);
         Console.SetOut(log);
         Start();
     }
@@ -37,7 +34,7 @@ public sealed class Play : IDisposable
     /// </summary>
     public void Start()
     {
-        GameScene.Boot(story, DataPath);
+        GameScene.Boot(Path.Combine(AppContext.BaseDirectory, "story.yarn"), DataPath);
     }
 
     public bool Run(params string[] commands)
