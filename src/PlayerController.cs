@@ -19,7 +19,6 @@ public class PlayerController : MonoBehaviour
 
     void Awake()
     {
-        // Rigidbody2D is optional; without it Update moves the transform directly.
         rb = GetComponent<Rigidbody2D>();
 
         if (spriteRenderer == null)
@@ -46,11 +45,6 @@ public class PlayerController : MonoBehaviour
         if (animator != null)
         {
             animator.SetBool("isWalking", moveInput != 0f);
-        }
-
-        if (rb == null)
-        {
-            transform.position += new Vector3(moveInput * moveSpeed * Time.deltaTime, 0f, 0f);
         }
     }
 
