@@ -124,7 +124,6 @@ public static class GameScene
 
         GameObject endingVideo = Make("EndingVideo", null, 0f, 0f, false);
         VideoPlayer endingPlayer = endingVideo.AddComponent<VideoPlayer>();
-        endingPlayer.clip = Resources.Load<VideoClip>("ending");
         DemoEndingCommands ending = Make("DemoEnding").AddComponent<DemoEndingCommands>();
         ending.videoPlayer = endingPlayer;
         ending.mainMenuSceneName = SceneName;

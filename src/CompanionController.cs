@@ -138,8 +138,8 @@ public class CompanionController : MonoBehaviour
         SpriteRenderer playerSR = target.GetComponent<SpriteRenderer>();
         if (playerSR != null)
         {
-            // flipX on the player is taken to mean facing right, so the companion is placed on the
-            // side where the player is facing by stopDistance.
+            // flipX on the player means facing left, so the companion is placed by stopDistance on
+            // the side the player turns his back to.
             facingSign = playerSR.flipX ? 1f : -1f;
         }
 

@@ -21,6 +21,10 @@ public class DemoEndingCommands : MonoBehaviour
         {
             // Включаем объект видеоплеера на сцене
             videoPlayer.gameObject.SetActive(true); 
+
+            // Берём ролик по имени из папки Resources; если его нет, играет назначенный в инспекторе
+            VideoClip clip = Resources.Load<VideoClip>(clipName);
+            if (clip != null) videoPlayer.clip = clip;
             
             videoPlayer.Play();
             

@@ -138,6 +138,7 @@ public class SaveSystem : MonoBehaviour
     public static bool IsFastForwarding { get; private set; } = false;
 
     private static string lastNodeName = "start";
+    private Coroutine loadRoutine;
     private static readonly string[] KnownStringVars = {
         "$path_day1", "$squirrel_action", "$cult_action", "$dead_cultist"
     };
@@ -1222,11 +1223,11 @@ public class SaveSystem : MonoBehaviour
 
     public void LoadGame(int slot)
     {
-        // Does nothing if neither the runner state nor the metadata exists. Any load or save still
-        // running is stopped first, so two replays never overlap.
+        // Does nothing if neither the runner state nor the metadata exists. A load still running is
+        // stopped first, so two replays never overlap; a save still running is left to finish.
         if (!File.Exists(SlotJsonPath(slot)) && !File.Exists(SlotMetaPath(slot))) return;
-        StopAllCoroutines();
-        StartCoroutine(LoadGameRoutine(slot));
+        if (loadRoutine != null) StopCoroutine(loadRoutine);
+        loadRoutine = StartCoroutine(LoadGameRoutine(slot));
     }
 
     private void ClickContinueToAdvanceLine()

@@ -67,6 +67,9 @@ public class UtilityCommands : MonoBehaviour
         if (runner != null) runner.StartCoroutine(ShakeRoutine(duration, magnitude));
     }
 
+    private static Vector3 shakeCamOrigin, shakeBgOrigin;
+    private static int lastShakeFrame = int.MinValue;
+
     private static System.Collections.IEnumerator ShakeRoutine(float duration, float magnitude)
     {
         Transform camTransform = (Camera.main != null) ? Camera.main.transform : null;
@@ -75,12 +78,19 @@ public class UtilityCommands : MonoBehaviour
         Transform vnBgTransform = (WorldManager.Instance != null && WorldManager.Instance.vnBackground != null) 
                                   ? WorldManager.Instance.vnBackground.transform : null;
 
-        Vector3 originalCamPos = (camTransform != null) ? camTransform.localPosition : Vector3.zero;
-        Vector3 originalBgPos = (vnBgTransform != null) ? vnBgTransform.localPosition : Vector3.zero;
+        // A shake that starts while another still runs keeps the positions that one started from.
+        if (lastShakeFrame != Time.frameCount && lastShakeFrame != Time.frameCount - 1)
+        {
+            shakeCamOrigin = (camTransform != null) ? camTransform.localPosition : Vector3.zero;
+            shakeBgOrigin = (vnBgTransform != null) ? vnBgTransform.localPosition : Vector3.zero;
+        }
+        Vector3 originalCamPos = shakeCamOrigin;
+        Vector3 originalBgPos = shakeBgOrigin;
         float elapsed = 0.0f;
 
         while (elapsed < duration)
         {
+            lastShakeFrame = Time.frameCount;
             // While paused, both positions are reset and elapsed does not grow, so the shake
             // resumes with its full remaining time.
             if (PauseManager.isPaused || Time.timeScale == 0f) 

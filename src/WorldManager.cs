@@ -263,6 +263,7 @@ public class WorldManager : MonoBehaviour
             else if (active && !isCompMatch)
             {
                 // Выключаем всех остальных компаньонов
+                if (Instance.activeCompanion == comp) Instance.activeCompanion = null;
                 comp.gameObject.SetActive(false);
                 comp.enabled = false;
             }

@@ -21,6 +21,8 @@ namespace UnityEngine
 
         public static float time => (float)now;
 
+        public static int frameCount => EngineHost.frame;
+
         public static float realtimeSinceStartup => (float)realNow;
 
         internal static double timeAsDouble => now;

@@ -26,7 +26,7 @@ namespace UnityEngine
         private static readonly Queue<Action> uiActions = new Queue<Action>();
         private static bool loading;
         private static bool inEndOfFrame;
-        private static int frame;
+        internal static int frame;
         private static double fixedTime;
         private static string pendingScene;
 
