@@ -99,13 +99,13 @@ public class LanguageManager : MonoBehaviour
             {
                 var type = lp.GetType();
                 // Ищем все поля и свойства в LineProvider
-                var members = type.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.FlattenHierarchy);
+                var fields = type.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.FlattenHierarchy);
                 var props = type.GetProperties(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.FlattenHierarchy);
 
                 bool languageSet = false;
 
                 // 1. Проверяем поля (переменные)
-                foreach (var field in members)
+                foreach (var field in fields)
                 {
                     // Only string members are changed; a member of any other type with a matching
                     // name is left as it is.
