@@ -37,7 +37,7 @@ public class BackgroundManager : MonoBehaviour
                 sceneBackground.sprite = entry.sprite;
                 // White leaves the sprite untinted and fully opaque, undoing any color or alpha
                 // set on the Image before.
-                sceneBackground.color = Color.white; // <--- ВОТ ЭТА СТРОКА ВОЗВРАЩАЕТ ВИДИМОСТЬ
+                sceneBackground.color = Color.white;
                 Debug.Log($"[Background] Установлен: {sceneName}");
                 return;
             }
