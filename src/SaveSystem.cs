@@ -1140,7 +1140,7 @@ public class SaveSystem : MonoBehaviour
             CaptureBgmState(out bgmClip, out bgmPlaying);
 
             bool waitingCheckpoint = CheckpointManager.Instance != null && CheckpointManager.Instance.IsWaitingForCheckpoint;
-            int compCheckpoints = CheckpointManager.Instance != null ? CheckpointManager.Instance.CompletedCheckpointsInNode : 0;
+            int completedCheckpoints = CheckpointManager.Instance != null ? CheckpointManager.Instance.CompletedCheckpointsInNode : 0;
             string waitingName = CheckpointManager.Instance != null ? CheckpointManager.Instance.WaitingFor : "";
 
             if (InteractiveEye.Instance == null)
@@ -1148,7 +1148,7 @@ public class SaveSystem : MonoBehaviour
                 InteractiveEye.Instance = FindFirstObjectByType<InteractiveEye>(FindObjectsInactive.Include);
             }
             bool waitingEye = InteractiveEye.Instance != null && InteractiveEye.Instance.IsWaitingForClick;
-            int compEyes = InteractiveEye.Instance != null ? InteractiveEye.Instance.CompletedEyesInNode : 0;
+            int completedEyes = InteractiveEye.Instance != null ? InteractiveEye.Instance.CompletedEyesInNode : 0;
             string waitingEyeId = InteractiveEye.Instance != null ? InteractiveEye.Instance.CurrentPointId : "";
 
             SlotMeta meta = new SlotMeta
@@ -1197,10 +1197,10 @@ public class SaveSystem : MonoBehaviour
 
                 dialogueLineIndex = currentNodeLineIndex,
                 lastLineText = lastObservedLineText,
-                completedCheckpointsInNode = compCheckpoints,
+                completedCheckpointsInNode = completedCheckpoints,
                 wasWaitingForCheckpoint = waitingCheckpoint,
                 waitingForCheckpointName = waitingName,
-                completedEyesInNode = compEyes,
+                completedEyesInNode = completedEyes,
                 wasWaitingForEye = waitingEye,
                 waitingForEyePointId = waitingEyeId,
                 wasLinePresenterVisible = !waitingCheckpoint && !waitingEye && dialogueRunner != null && dialogueRunner.IsDialogueRunning,
@@ -1634,22 +1634,22 @@ public class SaveSystem : MonoBehaviour
         {
             TrackCurrentDialogueLine();
 
-            int currentCompCheckpoints = CheckpointManager.Instance != null ? CheckpointManager.Instance.CompletedCheckpointsInNode : 0;
+            int currentCompletedCheckpoints = CheckpointManager.Instance != null ? CheckpointManager.Instance.CompletedCheckpointsInNode : 0;
             bool isWaitingCheckpoint = CheckpointManager.Instance != null && CheckpointManager.Instance.IsWaitingForCheckpoint;
-            int currentCompEyes = InteractiveEye.Instance != null ? InteractiveEye.Instance.CompletedEyesInNode : 0;
+            int currentCompletedEyes = InteractiveEye.Instance != null ? InteractiveEye.Instance.CompletedEyesInNode : 0;
             bool isWaitingEye = InteractiveEye.Instance != null && InteractiveEye.Instance.IsWaitingForClick;
 
             // Фаст-форвард останавливается, как только достигнута сохранённая точка ожидания (КПП, глаз или реплика).
             if (shouldStopAtCheckpoint)
             {
-                if (currentCompCheckpoints >= targetCheckpoints && isWaitingCheckpoint)
+                if (currentCompletedCheckpoints >= targetCheckpoints && isWaitingCheckpoint)
                 {
                     break;
                 }
             }
             else if (shouldStopAtEye)
             {
-                if (currentCompEyes >= targetEyes && isWaitingEye)
+                if (currentCompletedEyes >= targetEyes && isWaitingEye)
                 {
                     break;
                 }
@@ -1661,7 +1661,7 @@ public class SaveSystem : MonoBehaviour
                 // index 0 still stops on the node's first line rather than before it. Example:
                 // saved index 3 with 1 checkpoint done stops once the third distinct line shows
                 // after that checkpoint.
-                if (currentCompCheckpoints >= targetCheckpoints && currentCompEyes >= targetEyes && currentNodeLineIndex >= Mathf.Max(1, targetLineIdx) && !isWaitingCheckpoint && !isWaitingEye)
+                if (currentCompletedCheckpoints >= targetCheckpoints && currentCompletedEyes >= targetEyes && currentNodeLineIndex >= Mathf.Max(1, targetLineIdx) && !isWaitingCheckpoint && !isWaitingEye)
                 {
                     break;
                 }
