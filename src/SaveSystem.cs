@@ -641,7 +641,7 @@ public class SaveSystem : MonoBehaviour
                             componentType = type.FullName,
                             fieldName = f.Name,
                             fieldType = "bool",
-                            value = ((bool)val).ToString()
+                            value = val.ToString()
                         });
                     }
                     else if (f.FieldType == typeof(int))
@@ -650,7 +650,7 @@ public class SaveSystem : MonoBehaviour
                             componentType = type.FullName,
                             fieldName = f.Name,
                             fieldType = "int",
-                            value = ((int)val).ToString()
+                            value = val.ToString()
                         });
                     }
                     else if (f.FieldType == typeof(float))
